@@ -1,0 +1,7 @@
+/*
+ * Defines the message kinds and button styles used by the dialogs.
+ */
+namespace ZenreTix;
+
+internal enum VallevelMessageKind { Info, Warning, Error, Question }
+internal enum VallevelButtonKind { Primary, Secondary }

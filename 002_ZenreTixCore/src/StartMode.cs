@@ -1,0 +1,6 @@
+/*
+ * Two start modes, run or install, with no behaviour attached here.
+ */
+namespace ZenreTix.Core;
+
+public enum StartMode { Run, Install }
