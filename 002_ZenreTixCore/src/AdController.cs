@@ -84,9 +84,8 @@ public sealed class AdController
             return null;
         }
 
-        AdContext ctx = _probe(new AdContext(now, StartedAt, FullscreenApp: false, XboxGameBar: false,
-                                             SnoozePending: false, PresenceHoldPending: false));
-        (AdDecision decision, DateTime? retryAt) = AdScheduler.Evaluate(State, set, ctx, probed: true, _opt);
+        AdContext ctx = _probe(new AdContext(now, StartedAt, UserBusy: false, Locked: false, Remote: false));
+        (AdDecision decision, DateTime? retryAt) = AdScheduler.Evaluate(State, set, ctx, consent: true, _opt);
         LastDecision = decision;
         if (decision != AdDecision.Show)
         {

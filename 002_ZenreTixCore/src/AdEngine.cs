@@ -381,7 +381,7 @@ public sealed class AdEngine
         // Under 8 bytes no format check can be made.
         if (b.Length < 8) return null;
         var k = AdImage.Probe(b, out var w, out var h);
-        if (k != AdImageKind.Unknown) return w <= 1500 && h <= 1500 ? AdImage.Extension(k) : null;
+        if (k != AdImageKind.None) return w <= 1500 && h <= 1500 ? AdImage.Extension(k) : null;
         // The 00 00 01 00 header marks an ICO; its size is not checked beyond MaxIconBytes.
         return b[0] == 0 && b[1] == 0 && b[2] == 1 && b[3] == 0 ? ".ico" : null;
     }
@@ -430,6 +430,10 @@ public sealed class AdEngine
         var icon = new[] { ".png", ".jpg", ".ico" }.Select(e => Path.Combine(IconDir, a.Id + e)).FirstOrDefault(File.Exists);
         return new AppAdItem(a.Id, name.Trim(), desc, LauncherService.StatusOf(a.Version, inst), icon);
     }
+
+    /// <summary>The tagged link of the listed ad with this id, as PickNext builds it; null when not listed.</summary>
+    public string? LinkFor(string adId) =>
+        Current?.Ads.FirstOrDefault(a => a.Id == adId) is { } ad ? AdLink.Tag(ad.Link, ad.Id) : null;
 
     /// <summary>지금 보일 것 하나 — 그림 광고와 앱 광고가 한 주머니(합산 가중치·last-id 제외). 시작 창의 저장과는 분리.</summary>
     public AdPick? PickNext(AdState state)

@@ -9,13 +9,6 @@ using System;
 
 namespace ZenreTix.Core;
 
-/// <summary>Pluggable tick source.</summary>
-public interface ITickSource
-{
-    /// <summary>Start ticking; dispose to stop. Must be stoppable from any thread.</summary>
-    IDisposable Start(TimeSpan interval, Action tick);
-}
-
 /// <summary>The bar-moving layer over <see cref="ProgressCreep" />.</summary>
 public sealed class CreepingReporter : IDisposable
 {

@@ -143,7 +143,7 @@ public sealed partial class HttpChannel : IChannel
         // header the loop's counting enforces the cap.
         if (r.Content.Headers.ContentLength is { } cl && cl > maxBytes)
             throw new ChannelException(Loc.T("channel.tooLarge", rel, maxBytes));
-        await using var inp = await r.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var inp = await r.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var ms = new MemoryStream();
         var buf = new byte[32 * 1024];
         while (true)

@@ -93,7 +93,7 @@ public sealed class WshShortcutWriter : IShortcutWriter
         }
     }
 
-    public (string Target, string Args, string Desc)? Read(string lnkPath)
+    public (string target, string args, string description)? Read(string lnkPath)
     {
         if (!File.Exists(lnkPath)) return null;
         object? shell = null;
