@@ -60,7 +60,7 @@ internal sealed class AgentApp : ApplicationContext
             () => DateTime.Now,
             null,
             () => Loc.Normalize(_settings.Load().Lang) ?? "ko",
-            channel: () => _settings.Load().Channel);
+            cacheKey: () => _settings.Load().Channel);
         var store = new AdStateStore(Path.Combine(root, "ads", "stats.json"));
         var opt = AdOptions.FromEnv(Environment.GetEnvironmentVariable);
 
@@ -110,6 +110,9 @@ internal sealed class AgentApp : ApplicationContext
         _sync.BeginInvoke(new Action(async () => await TickAsync()));
         Program.Trace($"agent 시작 consent={keys.Mode} 버전 {AppInfo.Version}");
     }
+
+    /// <summary>The saved theme: every theme but light shows dark windows.</summary>
+    bool Dark => _settings.Load().Theme != "light";
 
     static string _Lang()
         => Loc.Normalize(SettingsStore.Default().Load().Lang) ?? "ko";
@@ -197,14 +200,14 @@ internal sealed class AgentApp : ApplicationContext
                 // A null or missing icon path passes null bytes instead of failing.
                 f = new AdForm(app,
                     app.IconPath != null && File.Exists(app.IconPath) ? File.ReadAllBytes(app.IconPath) : null,
-                    label, null, pick.ShowSeconds);
+                    label, Dark, pick.ShowSeconds);
                 // Each click records the stat id with the controller before opening anything.
                 f.ImageClicked = () => { _ctl.Clicked(pick.StatId); AdAgent.OpenApp(app.Id); };
             }
             else
             {
                 // A missing image file throws here, and the catch below leaves no window open.
-                f = new AdForm(File.ReadAllBytes(pick.ImagePath), pick.Ad.Title, pick.ShowSeconds);
+                f = new AdForm(File.ReadAllBytes(pick.ImagePath), pick.Ad.Title, pick.ShowSeconds, Dark);
                 f.ImageClicked = () =>
                 {
                     _ctl.Clicked(pick.StatId);
@@ -250,7 +253,7 @@ internal sealed class AgentApp : ApplicationContext
         // Uses the second ';'-separated field of the stored consent value. A missing value, or one
         // with no ';', gives null.
         string? at = (_keys.Consent.Get("AdConsent") ?? "").Split(';').ElementAtOrDefault(1);
-        using var dlg = new AdInfoForm(AdConsent.Has(_keys.Consent), at);
+        using var dlg = new AdInfoForm(AdConsent.Has(_keys.Consent), at, Dark);
         dlg.ShowDialog();
     }
 

@@ -49,7 +49,7 @@ internal static class Frameless
     /// which TopBefore and RestoreTop would misread.
     /// </summary>
     public static bool IsNcCalcSize(in Message m)
-        => m.Msg == WM_NCCALCSIZE && m.WParam != nint.Zero;
+        => m.Msg == WM_NCCALCSIZE && m.WParam != IntPtr.Zero;
 
     /// <summary>WM_NCCALCSIZE가 클라이언트 윗변을 옮기기 전의 값(창 윗변).</summary>
     public static int TopBefore(in Message m)
@@ -71,7 +71,7 @@ internal static class Frameless
         p.rgrc0.Top = topBefore + extra;
         Marshal.StructureToPtr(p, m.LParam, false);
         // Returning 0 makes Windows use the edited rgrc0 as the client rectangle.
-        m.Result = 0;
+        m.Result = IntPtr.Zero;
     }
 
     /// <summary>SWP_FRAMECHANGED: 틀 치수가 바뀌었으니 창을 다시 계산시킨다.</summary>

@@ -167,11 +167,42 @@ internal static class Native
     public static void SetDarkTitleBar(nint hwnd, bool dark)
     {
         int v = dark ? 1 : 0;
-        // 20 = DWMWA_USE_IMMERSIVE_DARK_MODE (Win10 2004+), older 19.
-        if (DwmSetWindowAttribute(hwnd, 20, ref v, 4) != 0)
+        try
         {
-            // Falls back to 19 only when 20 fails. A failure of 19 is ignored.
-            DwmSetWindowAttribute(hwnd, 19, ref v, 4);
+            // 20 = DWMWA_USE_IMMERSIVE_DARK_MODE (Win10 2004+), older 19.
+            if (DwmSetWindowAttribute(hwnd, 20, ref v, 4) != 0)
+            {
+                // Falls back to 19 only when 20 fails. A failure of 19 is ignored.
+                DwmSetWindowAttribute(hwnd, 19, ref v, 4);
+            }
+        }
+        catch
+        {
+            // No dwmapi (older Windows, other systems): the default title bar stays.
+        }
+    }
+
+    [DllImport("user32.dll")]
+    private static extern bool GetLastInputInfo(ref LASTINPUTINFO info);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct LASTINPUTINFO
+    {
+        public uint cbSize;
+        public uint dwTime;
+    }
+
+    /// <summary>Time since the last keyboard or mouse input. Zero (not idle) when the API fails.</summary>
+    public static TimeSpan IdleFor()
+    {
+        try
+        {
+            var info = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf<LASTINPUTINFO>() };
+            return GetLastInputInfo(ref info) ? TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - info.dwTime)) : TimeSpan.Zero;
+        }
+        catch
+        {
+            return TimeSpan.Zero;
         }
     }
 }

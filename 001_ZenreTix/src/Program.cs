@@ -19,7 +19,7 @@ internal static class Program
             Environment.GetEnvironmentVariable("ZENRETIX_HOME"),
             args);
 
-        if (mode == StartMode.Setup)
+        if (mode == StartMode.Install)
         {
             return SetupApp.Run(paths, args);
         }
