@@ -175,6 +175,7 @@ internal sealed class VallevelButton : Button
         BackColor = kind == VallevelButtonKind.Primary ? pal.Accent : pal.Card;
         ForeColor = kind == VallevelButtonKind.Primary ? Color.White : pal.Text;
         Cursor = Cursors.Hand;
+        UseMnemonic = false;
     }
 }
 
