@@ -70,11 +70,17 @@ public sealed class Bridge
     public List<JsonElement> Events { get; } = [];
     private int _id;
 
-    public Bridge(Sandbox sb)
+    /// <summary>Joined as MainForm joins it; feedback goes to feedbackUrl.</summary>
+    public Bridge(Sandbox sb, string? feedbackUrl = null)
     {
         Store = new SettingsStore(Path.Combine(sb.Home, "settings.json"));
         Store.Save(new LauncherSettings { Channel = sb.Channel, Lang = "en", Theme = "dark" });
-        Host = new BridgeHost(new LauncherService(Store), new ProcessRunner(), Shell, Path.Combine(sb.Root, "tmp"));
+        Host = new BridgeHost(new LauncherService(Store), new ProcessRunner(), Shell, Path.Combine(sb.Root, "tmp"),
+            new WshShortcutWriter(Path.Combine(sb.Root, "desktop"), Path.Combine(sb.Root, "programs")), new SystemProcessProbe(),
+            new FeedbackClient(url: feedbackUrl ?? "http://127.0.0.1:1/"))
+        {
+            AppRunner = new AppRunner(new ShellAppStarter()),
+        };
     }
 
     /// <summary>Sends one command and returns its reply; events go to Events.</summary>

@@ -59,9 +59,10 @@ internal static class UiText
 {
     public static (string Text, int Height) Block(string text, Font font, int width, int maxHeight)
     {
-        int lineH = font.Height;
+        // Measured, since a fallback font (e.g. for Hangul) can need more than Font.Height.
+        int lineH = Math.Max(font.Height, TextRenderer.MeasureText("가Ag", font).Height);
         int maxLines = maxHeight == int.MaxValue ? int.MaxValue : Math.Max(1, maxHeight / lineH);
-        var lines = TextWrap.Wrap(text, l => TextRenderer.MeasureText(l, font, Size.Empty, TextFormatFlags.NoPadding).Width, width, maxLines);
+        var lines = TextWrap.Wrap(text, l => TextRenderer.MeasureText(l, font).Width, width, maxLines);
         return (string.Join("\n", lines), lines.Count * lineH);
     }
 }
