@@ -96,6 +96,22 @@ public class AdTests
     }
 
     [Fact]
+    public async Task A_restarted_agent_shows_the_cached_list_while_the_channel_is_gone()
+    {
+        using var sb = new Sandbox();
+        PictureList(sb);
+        var first = new Agent(sb);
+        AdConsent.Grant(first.Consent, first.Now);
+        first.Now = first.Now.AddMinutes(1);
+        Assert.NotNull(await first.Tick());
+        Directory.Delete(sb.Channel, true);
+
+        var restarted = new Agent(sb);
+        restarted.Now = first.Now.AddHours(1);
+        Assert.Equal("winter", (await restarted.Tick())!.Ad!.Id);
+    }
+
+    [Fact]
     public async Task Without_a_picture_list_an_app_of_the_catalog_is_advertised()
     {
         using var sb = new Sandbox();

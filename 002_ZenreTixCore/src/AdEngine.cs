@@ -282,7 +282,7 @@ public sealed class AdEngine
         // without its picture.
         var persisted = new
         {
-            version = 1,
+            v = 1,
             list.Settings.MaxPerDay,
             list.Settings.MinGapMinutes,
             list.Settings.ShowSeconds,
@@ -300,7 +300,7 @@ public sealed class AdEngine
             }),
         };
         Directory.CreateDirectory(_dir);
-        File.WriteAllText(ListFile, JsonSerializer.Serialize(persisted));
+        File.WriteAllText(ListFile, JsonSerializer.Serialize(persisted, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }));
         _list = new AdList(list.Settings, good, list.Rejected);
         _mode = AdListMode.Valid;
         _fetchedAt = _clock();
