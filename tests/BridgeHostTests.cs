@@ -35,7 +35,9 @@ public class BridgeHostTests
     public async Task GetState_lists_apps_projects_and_links_from_the_channel()
     {
         using var sb = new Sandbox();
-        sb.Write("catalog.json", Catalog(sb, new string('b', 64), extra: """, { "id": "Bad Id", "name": "x", "version": "1" }"""));
+        // Saved with a byte-order mark, as Windows editors do.
+        File.WriteAllText(Path.Combine(sb.Channel, "catalog.json"),
+            Catalog(sb, new string('b', 64), extra: """, { "id": "Bad Id", "name": "x", "version": "1" }"""), new System.Text.UTF8Encoding(true));
         var b = new Bridge(sb);
 
         var state = Bridge.Data(await b.Send("getState"));

@@ -99,7 +99,12 @@ public sealed class FolderChannel : IChannel
     }
 
     public Task<string> ReadTextAsync(string rel, CancellationToken ct) =>
-        Io(rel, "channel.readFail", async () => System.Text.Encoding.UTF8.GetString(await ReadAllAsync(PathOf(rel), long.MaxValue, rel, ct).ConfigureAwait(false)));
+        Io(rel, "channel.readFail", async () =>
+        {
+            // A byte-order mark is taken off, as the HTTP channel's text reads do.
+            using var r = new StreamReader(new MemoryStream(await ReadAllAsync(PathOf(rel), long.MaxValue, rel, ct).ConfigureAwait(false)));
+            return r.ReadToEnd();
+        });
 
     public Task<byte[]> ReadBytesAsync(string rel, CancellationToken ct) =>
         Io(rel, "channel.readFail", () => ReadAllAsync(PathOf(rel), long.MaxValue, rel, ct));
