@@ -37,8 +37,8 @@ function RegPath([string]$key) {
     return 'HKCU:\' + $key.Trim('\')
 }
 
-# Agent stop as in AgentNames.StopAgent: on Windows signal the quit event and wait, then kill the
-# process recorded in agent.pid ("pid;utcTicks") if it is still the same one.
+# Kills the agent recorded in agent.pid ("pid;utcTicks") when the process still matches it,
+# as install.ps1 does. Under mono the process is named "mono". Best effort: errors are ignored.
 function StopAgent {
     $pidFile = Join-Path $Root 'agent.pid'
     if (-not (Test-Path -LiteralPath $pidFile)) { return }
@@ -47,16 +47,8 @@ function StopAgent {
         $proc = Get-Process -Id ([int]$parts[0]) -ErrorAction SilentlyContinue
         if ($proc -and $proc.Name -in 'ZenreTix', 'mono' -and
             [Math]::Abs($proc.StartTime.ToUniversalTime().Ticks - [long]$parts[1]) -le 20000000) {
-            if ($onWindows) {
-                $norm = [IO.Path]::GetFullPath($Root).TrimEnd('\', '/').ToLowerInvariant()
-                $hash = [Security.Cryptography.SHA256]::Create().ComputeHash([Text.Encoding]::UTF8.GetBytes($norm))
-                $ev = $null
-                if ([Threading.EventWaitHandle]::TryOpenExisting('Local\ZenreTix.AgentQuit.' + (($hash | ForEach-Object { $_.ToString('X2') }) -join '').Substring(0, 12), [ref]$ev)) {
-                    $ev.Set() | Out-Null; $ev.Dispose()
-                }
-                $proc.WaitForExit(3000) | Out-Null
-            }
-            if (-not $proc.HasExited) { Stop-Process -Id $proc.Id -Force; $proc.WaitForExit(5000) | Out-Null }
+            Stop-Process -Id $proc.Id -Force
+            $proc.WaitForExit(5000) | Out-Null
             Log "stopped agent (pid $($proc.Id))"
         }
         Remove-Item -LiteralPath $pidFile -Force
