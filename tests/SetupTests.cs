@@ -39,6 +39,7 @@ public class SetupTests
         var keys = AdKeys.Resolve(n => env.GetValueOrDefault(n), paths.Root, paths.Sandbox);
         Assert.True(AdConsent.Has(keys.Consent));
         Assert.EndsWith(";" + ConsentMethod.SetupWindow, keys.Consent.Get(AdConsent.Name));
+        Assert.Contains(": " + ConsentMethod.SetupWindow + "\r\n", File.ReadAllText(Path.Combine(paths.Root, ConsentCopy.FileName)));
         Assert.Equal(SetupPlan.Decide(paths.ExePath, paths, null, []), StartMode.Run);
 
         var r = await new ProcessRunner().RunAsync("powershell.exe",

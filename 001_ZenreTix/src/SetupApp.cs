@@ -338,7 +338,7 @@ internal sealed class SetupForm : VallevelForm
             await Task.Run(() => _install(adConsent));
             // Land on a visibly complete bar before closing — without this the
             // window vanishes mid-sweep and can read as "stuck".
-            _status.Text = Loc.T("setup.done");
+            _status.Text = Loc.T(_noLaunch ? "setup.doneNoLaunch" : "setup.done");
             _bar.Style = ProgressBarStyle.Continuous;
             _bar.Value = 100;
             // Refresh paints the finished state at once, before the 1400 ms pause.

@@ -130,6 +130,8 @@ public sealed class SelfInstaller
             // A zero exit code is not taken as success on its own: the executable must also exist
             // at ExePath.
             if (!File.Exists(_paths.ExePath)) throw new InstallException(Loc.T("setup.failed", _paths.ExePath));
+            // A consent given in this setup also leaves its readable copy in the root.
+            if (adConsent) ConsentCopy.TryWrite(_paths.Root, DateTimeOffset.Now, ConsentMethod.Normalize(adMethod), AppInfo.Version);
         }
         finally
         {
