@@ -126,15 +126,16 @@ try {
         }
         Log "shortcuts created in $desk and $progs"
 
-        # Uninstall entry; its command repeats this run's flavor and overrides.
+        # Uninstall entry; its command repeats this run's flavor and overrides. Trailing
+        # backslashes are doubled so they do not escape the closing quote.
         $uninstBase = if ($UninstallRegRoot.Trim()) { RegPath $UninstallRegRoot } else { 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Uninstall' }
         $uKey = "$uninstBase\$($P.Root)"   # UninstallKeyName equals RootDirName
         $cmd = "powershell.exe -NoProfile -ExecutionPolicy Bypass -File `"$(Join-Path $Root 'uninstall.ps1')`""
         if ($dev) { $cmd += ' -Flavor dev' }
-        if ($sandbox) { $cmd += " -LocalAppData `"$local`"" }
-        if ($DesktopDir.Trim()) { $cmd += " -DesktopDir `"$desk`"" }
-        if ($ProgramsDir.Trim()) { $cmd += " -ProgramsDir `"$progs`"" }
-        if ($UninstallRegRoot.Trim()) { $cmd += " -UninstallRegRoot `"$($UninstallRegRoot.Trim())`"" }
+        if ($sandbox) { $cmd += " -LocalAppData `"$($local -replace '\\+$', '$0$0')`"" }
+        if ($DesktopDir.Trim()) { $cmd += " -DesktopDir `"$($desk -replace '\\+$', '$0$0')`"" }
+        if ($ProgramsDir.Trim()) { $cmd += " -ProgramsDir `"$($progs -replace '\\+$', '$0$0')`"" }
+        if ($UninstallRegRoot.Trim()) { $cmd += " -UninstallRegRoot `"$($UninstallRegRoot.Trim() -replace '\\+$', '$0$0')`"" }
         if ($AdRegRoot.Trim()) { $cmd += " -AdRegRoot `"$($AdRegRoot.Trim())`"" }
         SetReg $uKey 'DisplayName' $P.Name
         SetReg $uKey 'DisplayVersion' $version

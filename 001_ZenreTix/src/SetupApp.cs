@@ -94,7 +94,10 @@ internal static class SetupApp
                 // synchronously, and GetResult rethrows the original exception rather than an
                 // AggregateException.
                 InstallAsync(paths, firstRun, noLaunch, "accept-ads").GetAwaiter().GetResult();
-                if (!noLaunch) SelfInstaller.Launch(paths);
+                // The install succeeded, so a failed launch still returns 0.
+                if (!noLaunch)
+                    try { SelfInstaller.Launch(paths); }
+                    catch { }
                 return 0;
             }
             catch (Exception ex)
@@ -348,7 +351,10 @@ internal sealed class SetupForm : VallevelForm
             // Cleared before launching and before the shared Close below, because a set busy flag
             // would cancel that Close.
             _busy = false;
-            if (!_noLaunch) SelfInstaller.Launch(_paths);
+            // A failed launch is ignored, as in the web window, so ExitCode stays 0.
+            if (!_noLaunch)
+                try { SelfInstaller.Launch(_paths); }
+                catch { }
         }
         catch (Exception ex)
         {

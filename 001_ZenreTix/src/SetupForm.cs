@@ -195,8 +195,10 @@ internal sealed class SetupForm : Form
             // Cleared before the launch so the Close at the end is not cancelled if the launch
             // throws.
             _busy = false;
-            // An exception from the launch is caught below and overwrites ExitCode with 1.
-            if (!_noLaunch) SelfInstaller.Launch(_paths);
+            // A failed launch is ignored, so ExitCode stays 0 for the finished install.
+            if (!_noLaunch)
+                try { SelfInstaller.Launch(_paths); }
+                catch { }
         }
         catch (Exception ex)
         {

@@ -146,7 +146,8 @@ public sealed class AdEngine
                 if (File.Exists(AppsFile)) _apps = Eligible(CatalogParser.Parse(File.ReadAllText(AppsFile)).Doc.Apps);
             }
         }
-        catch { _list = null; _mode = AdListMode.Unknown; _apps = []; }
+        // The times are cleared with the lists, so a damaged cache is fetched again at once.
+        catch { _list = null; _mode = AdListMode.Unknown; _apps = []; _fetchedAt = null; _appsAt = null; }
     }
 
     /// <summary>보여 줄 수 있는 앱 — 숨김이 아니고 패키지가 있고 id 형식이 맞는 것만.</summary>

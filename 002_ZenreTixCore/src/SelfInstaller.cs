@@ -90,11 +90,20 @@ public sealed class SelfInstaller
         if (p.AdRegRoot is not null) args += " -AdRegRoot \"HKCU:\\" + p.AdRegRoot.Trim('\\') + "\"";
         // LocalAppData is passed only for sandbox setups, while the other path values are passed
         // whenever they are set.
-        if (p.Sandbox) args += " -LocalAppData \"" + p.LocalAppData + "\"";
-        if (p.DesktopDir is not null) args += " -DesktopDir \"" + p.DesktopDir + "\"";
-        if (p.ProgramsDir is not null) args += " -ProgramsDir \"" + p.ProgramsDir + "\"";
-        if (p.UninstallRegRoot is not null) args += " -UninstallRegRoot \"" + p.UninstallRegRoot + "\"";
+        if (p.Sandbox) args += " -LocalAppData " + Quote(p.LocalAppData);
+        if (p.DesktopDir is not null) args += " -DesktopDir " + Quote(p.DesktopDir);
+        if (p.ProgramsDir is not null) args += " -ProgramsDir " + Quote(p.ProgramsDir);
+        if (p.UninstallRegRoot is not null) args += " -UninstallRegRoot " + Quote(p.UninstallRegRoot);
         return args;
+    }
+
+    /// <summary>명령줄 인자에 따옴표를 씌운다 — 끝 역슬래시는 두 배로 해 닫는 따옴표를 삼키지 않게.</summary>
+    private static string Quote(string s)
+    {
+        // The count of trailing backslashes, e.g. 2 for "C:\dir\\", so the same number is added
+        // again before the closing quote.
+        var tail = s.Length - s.TrimEnd('\\').Length;
+        return "\"" + s + new string('\\', tail) + "\"";
     }
 
     /// <summary>설치/갱신 1회. Step: 자산 추출 → 설치. 실패는 출력 요약과 함께 InstallException으로 올린다.</summary>
