@@ -75,9 +75,11 @@ internal static class SetupApp
                 // Blocking on the task is acceptable here because the silent path has no message
                 // loop.
                 InstallAsync(paths, agreed: needConsent && consented, noLaunch).GetAwaiter().GetResult();
+                // The install succeeded, so a failed launch still returns 0.
                 if (!noLaunch)
                 {
-                    SelfInstaller.Launch(paths);
+                    try { SelfInstaller.Launch(paths); }
+                    catch { }
                 }
                 return 0;
             }
