@@ -74,8 +74,8 @@ public sealed class AdController
             return null;                       // Between scheduler checks -> don't even probe.
         }
 
-        AdListSettings? set = _engine.Settings;
-        if (set is null)
+        AdListSettings? settings = _engine.Settings;
+        if (settings is null)
         {
             LastDecision = AdDecision.Disabled;
             // A missing list counts as disabled and is rechecked after 5 minutes rather than after
@@ -85,7 +85,7 @@ public sealed class AdController
         }
 
         AdContext ctx = _probe(new AdContext(now, StartedAt, UserBusy: false, Locked: false, Remote: false));
-        (AdDecision decision, DateTime? retryAt) = AdScheduler.Evaluate(State, set, ctx, consent: true, _opt);
+        (AdDecision decision, DateTime? retryAt) = AdScheduler.Evaluate(State, settings, ctx, consent: true, _opt);
         LastDecision = decision;
         if (decision != AdDecision.Show)
         {

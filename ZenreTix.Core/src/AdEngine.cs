@@ -121,7 +121,7 @@ public sealed class AdEngine
             if (meta is null || (meta.GetValueOrDefault("key", "")) != _key) return;
 
             var fetched = ParseAt(meta, "fetchedAt");
-            var apps = ParseAt(meta, "appsAt");
+            var appsAt = ParseAt(meta, "appsAt");
 
             // Pictures and apps age separately: one can be reloaded while the other is left for a
             // refetch.
@@ -138,7 +138,7 @@ public sealed class AdEngine
                     _fetchedAt = ft;
                 }
             }
-            if (apps is { } at && (_clock() - at).TotalDays <= MaxStaleDays)
+            if (appsAt is { } at && (_clock() - at).TotalDays <= MaxStaleDays)
             {
                 _appsAt = at;
                 // The catalog is stored verbatim and re-filtered on load, so Eligible rules apply
@@ -420,9 +420,9 @@ public sealed class AdEngine
 
     private AppAdItem ToItem(AppEntry a, string? inst, string lang)
     {
-        var ko = CatalogParser.TextFor(a.I18n, lang); // 지금 언어의 글 한 벌
-        var name = string.IsNullOrWhiteSpace(ko?.Name) ? a.Name : ko!.Name;
-        var desc = string.IsNullOrWhiteSpace(ko?.Desc) ? a.Desc : ko!.Desc;
+        var text = CatalogParser.TextFor(a.I18n, lang); // 지금 언어의 글 한 벌
+        var name = string.IsNullOrWhiteSpace(text?.Name) ? a.Name : text!.Name;
+        var desc = string.IsNullOrWhiteSpace(text?.Desc) ? a.Desc : text!.Desc;
         // Runs of whitespace and control characters become one space, so catalog text cannot break
         // the strip's layout.
         desc = Regex.Replace(desc, @"[\s\u0000-\u001f]+", " ").Trim();

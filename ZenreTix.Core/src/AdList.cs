@@ -132,7 +132,7 @@ public static class AdListParser
 
             // Ads stay on unless "appAds" is literally false. A missing field, or a string or
             // number value, counts as on.
-            bool appAds = !root.TryGetProperty("appAds", out var aa) || aa.ValueKind != JsonValueKind.False;
+            bool appAds = !root.TryGetProperty("appAds", out var appAdsProp) || appAdsProp.ValueKind != JsonValueKind.False;
             return new AdList(new AdListSettings(maxPerDay, gap, showSec, appAds), ads, rejected);
         }
     }

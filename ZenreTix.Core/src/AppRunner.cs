@@ -162,17 +162,17 @@ public sealed class AppRunner
     {
         (string? target, string args)? t = ShortcutMaker.TargetOf(a);
         if (t is null) return (Verdict.NoTarget, "", null, "");
-        string target0 = t.Value.target;
+        string target = t.Value.target;
         // Only the target's extension is tested first, so a shortcut that points straight at a
         // script or a document is Outside before any path check.
-        string ext = Path.GetExtension(target0 ?? "");
+        string ext = Path.GetExtension(target ?? "");
         // Only .exe targets are run.
         if (!ext.Equals(".exe", StringComparison.OrdinalIgnoreCase)) return (Verdict.Outside, "", null, "");
         string exe, workDir;
         string args = t.Value.args;
-        string leaf = Path.GetFileName(target0);
+        string leaf = Path.GetFileName(target);
         // wscript/cscript from System32 may only host a .vbs/.js script given as the single argument inside an allowed root.
-        if (Interpreters.Contains(leaf, StringComparer.OrdinalIgnoreCase) && IsSystemDir(target0))
+        if (Interpreters.Contains(leaf, StringComparer.OrdinalIgnoreCase) && IsSystemDir(target))
         {
             // A null or malformed argument becomes an empty script path, which CleanInside
             // rejects, so the entry is Outside.
@@ -183,7 +183,7 @@ public sealed class AppRunner
             if (!LinkStaysInside(inside)) return (Verdict.Outside, "", null, ""); // Reject scripts reached through a reparse point
             // The interpreter lies outside every root, so it is launched by its full System32 path
             // with the script as its only argument.
-            exe = Path.GetFullPath(target0);
+            exe = Path.GetFullPath(target);
             // The working directory is the script's folder, not System32.
             workDir = Path.GetDirectoryName(inside) ?? "";
             // The interpreter is checked before the script, and Missing carries whichever path is
@@ -192,7 +192,7 @@ public sealed class AppRunner
             if (!File.Exists(inside)) return (Verdict.Missing, inside, args, workDir);
             return (Verdict.Ok, exe, "\"" + inside + "\"", workDir);  // Quote the script path in case of spaces
         }
-        exe = CleanInside(target0)!;
+        exe = CleanInside(target)!;
         if (exe is null || !LinkStaysInside(exe)) return (Verdict.Outside, "", null, "");
         // Plain executables run from their own folder, and blank arguments become null so the
         // starter passes none.
@@ -270,9 +270,9 @@ public sealed class AppRunner
     public static bool CanDefaultApps(AppEntry a, string? installedVersion)
     {
         if (installedVersion is null || a.DefaultApps is null) return false;
-        var rr = new AppRunner(new NullStarter());
+        var runner = new AppRunner(new NullStarter());
         // A valid settings URI alone is enough, and so is a valid script alone.
-        return SettingsUriOk(a) || rr.DefaultAppsScript(a) is not null;
+        return SettingsUriOk(a) || runner.DefaultAppsScript(a) is not null;
     }
 
     /// <summary>Windows Home edition (EditionID starting with "Core").</summary>

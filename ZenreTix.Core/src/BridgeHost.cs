@@ -165,20 +165,20 @@ public sealed class BridgeHost
             {
                 RequireConsent();
                 var id = Str(args, "id");
-                var task = FindApp(id);
-                if (task.Package is null || _channel is null)
+                var app = FindApp(id);
+                if (app.Package is null || _channel is null)
                     throw new InstallException(Loc.T("bridge.noChannel"));
                 // A null Processes list counts as empty; the check runs before Begin, so a running
                 // app never takes the busy slot and gets the "appRunning" code.
-                if ((task.Processes ?? new List<string>()).Any(_probe.IsRunning))
-                    throw new AppRunningException(Loc.T("install.appRunning", task.Name));
+                if ((app.Processes ?? new List<string>()).Any(_probe.IsRunning))
+                    throw new AppRunningException(Loc.T("install.appRunning", app.Name));
                 Begin(id);
                 bool? hadDesktopShortcut = null;
                 try
                 {
                     // Captured before installing and handed to EnsureAsync afterwards; it stays
                     // null when there is no shortcut maker.
-                    hadDesktopShortcut = _shortcuts?.DesktopShortcutExists(task);
+                    hadDesktopShortcut = _shortcuts?.DesktopShortcutExists(app);
                     // Percent is rounded to a whole number with Math.Round's default to-even rule,
                     // e.g. 42.6 gives 43 and 42.5 gives 42.
                     var progress = new SyncProgress<InstallProgress>(p => emit(new
@@ -190,7 +190,7 @@ public sealed class BridgeHost
                         message = p.Message,
                     }));
                     await new PackageInstaller(_channel, _runner, _tempRoot)
-                        .InstallAsync(task.Id, task.Version, task.Package, task.Install, progress, ct)
+                        .InstallAsync(app.Id, app.Version, app.Package, app.Install, progress, ct)
                         .ConfigureAwait(false);
                 }
                 finally
@@ -200,9 +200,9 @@ public sealed class BridgeHost
                 }
                 // Runs after the install has succeeded, and its outcome goes out as a notice
                 // event: Failed or NoTarget shows as "warn" but does not fail the command.
-                if (_shortcuts is not null && ShortcutMaker.CanMake(task))
+                if (_shortcuts is not null && ShortcutMaker.CanMake(app))
                 {
-                    var o = await _shortcuts.EnsureAsync(task, _channel, ct, hadDesktopShortcut).ConfigureAwait(false);
+                    var o = await _shortcuts.EnsureAsync(app, _channel, ct, hadDesktopShortcut).ConfigureAwait(false);
                     emit(new
                     {
                         @event = "notice",
@@ -219,37 +219,37 @@ public sealed class BridgeHost
             case "run":
             {
                 // Running needs neither consent nor the busy slot.
-                var task = FindApp(Str(args, "id"));
+                var app = FindApp(Str(args, "id"));
                 var runner = AppRunner ?? throw new InstallException(Loc.T("run.unavailable"));
                 // A blank display name falls back to the app id.
-                var appName = string.IsNullOrWhiteSpace(task.Name) ? task.Id : task.Name;
+                var appName = string.IsNullOrWhiteSpace(app.Name) ? app.Id : app.Name;
                 return new
                 {
-                    message = runner.Run(task, Detector.InstalledVersion(task.Detect), appName),
+                    message = runner.Run(app, Detector.InstalledVersion(app.Detect), appName),
                 };
             }
 
             case "defaultApps":
             {
                 // Open right to the default-app settings so the user can change them (work is in the app's logic).
-                var task = FindApp(Str(args, "id"));
+                var app = FindApp(Str(args, "id"));
                 var runner = AppRunner ?? throw new InstallException(Loc.T("run.unavailable"));
-                var appName = string.IsNullOrWhiteSpace(task.Name) ? task.Id : task.Name;
+                var appName = string.IsNullOrWhiteSpace(app.Name) ? app.Id : app.Name;
                 return new
                 {
-                    message = runner.SetDefaultApps(task, Detector.InstalledVersion(task.Detect), appName),
+                    message = runner.SetDefaultApps(app, Detector.InstalledVersion(app.Detect), appName),
                 };
             }
 
             case "shortcut": // Create the app's shortcut right now.
             {
-                var task = FindApp(Str(args, "id"));
+                var app = FindApp(Str(args, "id"));
                 if (_shortcuts is null) throw new InstallException(Loc.T("shortcut.unavailable"));
                 // Refuses when detection finds no installed version.
-                if (Detector.InstalledVersion(task.Detect) is null)
+                if (Detector.InstalledVersion(app.Detect) is null)
                     throw new InstallException(Loc.T("shortcut.notInstalled"));
                 // _channel is passed as is here and may be null if no channel is loaded.
-                var o = await _shortcuts.EnsureAsync(task, _channel, ct).ConfigureAwait(false);
+                var o = await _shortcuts.EnsureAsync(app, _channel, ct).ConfigureAwait(false);
                 // Unlike after an install, these outcomes are turned into an error reply.
                 if (o.Result is ShortcutResult.Failed or ShortcutResult.NoTarget)
                     throw new InstallException(o.Message);
@@ -259,12 +259,12 @@ public sealed class BridgeHost
             case "uninstall": // Run the uninstaller, then remove our shortcuts.
             {
                 var id = Str(args, "id");
-                var task = FindApp(id);
+                var app = FindApp(id);
                 Begin(id);
                 try
                 {
                     // No consent or running-process check happens before uninstalling.
-                    await AppUninstaller.RunAsync(task.Uninstall, _runner, ct, "powershell.exe").ConfigureAwait(false);
+                    await AppUninstaller.RunAsync(app.Uninstall, _runner, ct, "powershell.exe").ConfigureAwait(false);
                 }
                 finally
                 {
@@ -272,17 +272,17 @@ public sealed class BridgeHost
                 }
                 // Reached only if the uninstaller did not throw, so a failed uninstall keeps the
                 // shortcuts.
-                _shortcuts?.RemoveIfOurs(task);
+                _shortcuts?.RemoveIfOurs(app);
                 return await ReloadAsync(ct).ConfigureAwait(false);
             }
 
             // Remove the app's listed shortcut files (Desktop and/or Start Menu).
             case "removeShortcuts":
             {
-                var task = FindApp(Str(args, "id"));
+                var app = FindApp(Str(args, "id"));
                 if (_shortcuts is null) throw new InstallException(Loc.T("shortcut.unavailable"));
-                if (!ShortcutMaker.CanRemove(task)) throw new InstallException(Loc.T("shortcut.removeNoList"));
-                var r = _shortcuts.RemoveListed(task);
+                if (!ShortcutMaker.CanRemove(app)) throw new InstallException(Loc.T("shortcut.removeNoList"));
+                var r = _shortcuts.RemoveListed(app);
                 // Any failed file fails the whole command, even if other files were removed.
                 if (r.Failed.Count > 0) throw new InstallException(Loc.T("shortcut.removeFail", string.Join(", ", r.Failed)));
                 // E.g. two removed and one skipped yields the removed text followed by the skipped

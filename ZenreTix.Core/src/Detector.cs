@@ -31,19 +31,19 @@ public static class Detector
     private static string? FromRegistry(string spec)
     {
         if (!OperatingSystem.IsWindows()) return null;
-        var firstPath = spec.IndexOf('\\');
-        var lastPath = spec.LastIndexOf('\\');
+        var firstSep = spec.IndexOf('\\');
+        var lastSep = spec.LastIndexOf('\\');
         // At least two backslashes and a non-empty hive are needed: "HKCU\Foo" has its first and
         // last backslash at the same index, so it returns null.
-        if (firstPath <= 0 || lastPath <= firstPath) return null;
-        var sub = spec[..firstPath];
-        var name = spec[(lastPath + 1)..];
+        if (firstSep <= 0 || lastSep <= firstSep) return null;
+        var hive = spec[..firstSep];
+        var name = spec[(lastSep + 1)..];
         try
         {
-            using var key = sub.ToUpperInvariant() switch
+            using var key = hive.ToUpperInvariant() switch
             {
-                "HKCU" or "HKEY_CURRENT_USER" => Registry.CurrentUser.OpenSubKey(spec[(firstPath + 1)..lastPath]),
-                "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine.OpenSubKey(spec[(firstPath + 1)..lastPath]),
+                "HKCU" or "HKEY_CURRENT_USER" => Registry.CurrentUser.OpenSubKey(spec[(firstSep + 1)..lastSep]),
+                "HKLM" or "HKEY_LOCAL_MACHINE" => Registry.LocalMachine.OpenSubKey(spec[(firstSep + 1)..lastSep]),
                 _ => null
             };
             var v = key?.GetValue(name)?.ToString();

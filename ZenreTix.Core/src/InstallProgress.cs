@@ -13,7 +13,7 @@ public sealed record InstallProgress(string Phase, double Percent, string Messag
 /// </summary>
 public sealed class SyncProgress<T> : IProgress<T>
 {
-    private readonly Action<T> _h;
-    public SyncProgress(Action<T> handler) => _h = handler;
-    public void Report(T value) => _h(value);
+    private readonly Action<T> _handler;
+    public SyncProgress(Action<T> handler) => _handler = handler;
+    public void Report(T value) => _handler(value);
 }

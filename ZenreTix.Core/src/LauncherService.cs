@@ -232,10 +232,10 @@ public sealed class LauncherService
         var v = new ProjectView
         {
             Id = p.Id,
-            Name = ie(t?.Name, p.Name, p.Id),
-            Desc = ie(t?.Desc, p.Desc, ""),
+            Name = FirstNonBlank(t?.Name, p.Name, p.Id),
+            Desc = FirstNonBlank(t?.Desc, p.Desc, ""),
             Category = p.Category,
-            CategoryLabel = ie(t?.Category, p.CategoryName, p.Category),
+            CategoryLabel = FirstNonBlank(t?.Category, p.CategoryName, p.Category),
             Status = "dev",
         };
         if (ch is not null && p.Icon is not null)
@@ -317,6 +317,6 @@ public sealed class LauncherService
     }
 
     /// <summary>번역 문구가 비면 기본 문구를, 그것도 비면 fallback 을 돌려준다.</summary>
-    internal static string ie(string? localized, string? basic, string fallback)
+    internal static string FirstNonBlank(string? localized, string? basic, string fallback)
         => string.IsNullOrWhiteSpace(localized) ? (string.IsNullOrWhiteSpace(basic) ? fallback : basic) : localized;
 }

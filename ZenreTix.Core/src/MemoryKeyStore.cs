@@ -8,8 +8,8 @@ public sealed class MemoryKeyStore : IAdKeyStore
     /// <summary>
     /// Not thread-safe; Get on a missing name returns null.
     /// </summary>
-    private readonly Dictionary<string, string> _d = [];
-    public string? Get(string name) => _d.GetValueOrDefault(name);
-    public void Set(string name, string value) => _d[name] = value;
-    public void Delete(string name) => _d.Remove(name);
+    private readonly Dictionary<string, string> _values = [];
+    public string? Get(string name) => _values.GetValueOrDefault(name);
+    public void Set(string name, string value) => _values[name] = value;
+    public void Delete(string name) => _values.Remove(name);
 }

@@ -90,13 +90,13 @@ public sealed class PackageInstaller
         // received of 50 MB gives 35 * 70 / 50 = 49%. An Attempt above zero means a retry and
         // shows the reconnect text. The first ordinary status after a retry restores the download
         // text, then falls through to the usual update.
-        var sp = new SyncProgress<DownloadStatus>(s =>
+        var onStatus = new SyncProgress<DownloadStatus>(s =>
         {
             if (s.Attempt > 0)
             {
                 reconnecting = true;
                 rep.Real(s.Total > 0 ? s.Received * DownloadEnd / s.Total : 0,
-                    Loc.T("install.reconnecting", s.Attempt, 3));
+                    Loc.T("install.reconnecting", s.Attempt, HttpChannel.DefaultMaxRetries));
                 return;
             }
             if (reconnecting)
@@ -117,7 +117,7 @@ public sealed class PackageInstaller
                 rep.Real(0, Loc.T("install.downloadingMb", (s.Received / 1048576.0).ToString("F1", CultureInfo.InvariantCulture)));
             }
         });
-        await _channel.DownloadWithStatusAsync(pkg.File, dest, sp, ct).ConfigureAwait(false);
+        await _channel.DownloadWithStatusAsync(pkg.File, dest, onStatus, ct).ConfigureAwait(false);
 
         rep.Stage("verify", DownloadEnd, VerifyEnd, Loc.T("install.verifying"));
         // Hashing runs on the thread pool so a large package does not block the caller; the token
@@ -179,7 +179,7 @@ public sealed class PackageInstaller
         using var rep = new CreepingReporter(progress, Ticks);
         try
         {
-            var zip = await DownloadVerifiedCoreAsync(pkg, dir, rep, ct).ConfigureAwait(false);
+            var packageFile = await DownloadVerifiedCoreAsync(pkg, dir, rep, ct).ConfigureAwait(false);
 
             // 설치 스크립트에 쓰는 상한(FR-INST-04).
             RunResult res;
@@ -192,7 +192,7 @@ public sealed class PackageInstaller
             if (pkg.Type == "zip-install")
             {
                 rep.Stage("install", InstallStart, InstallEnd, Loc.T("install.running"));
-                var extracted = Extract(zip, dir);
+                var extracted = Extract(packageFile, dir);
                 // The script defaults to install.ps1 and is resolved inside the extracted folder;
                 // the prefix check rejects a catalog path such as "..\x.ps1" that points outside
                 // it.
@@ -214,7 +214,7 @@ public sealed class PackageInstaller
                 rep.Stage("install", InstallStart, InstallEnd, Loc.T("install.runningConfirm"));
                 // For "installer" the downloaded file itself runs with the catalog arguments, with
                 // the work folder as its working directory.
-                res = await _runner.RunAsync(zip, pkg.Args ?? "", dir, limit.Token).ConfigureAwait(false);
+                res = await _runner.RunAsync(packageFile, pkg.Args ?? "", dir, limit.Token).ConfigureAwait(false);
             }
             else throw new InstallException(Loc.T("install.unknownType", pkg.Type));
             }
@@ -240,23 +240,23 @@ public sealed class PackageInstaller
     /// 런처가 제 실행 파일을 직접 바꿔치기할 수는 없어서(돌리는 중인 파일은 잠긴다), 임시 폴더에 내려받아 풀어 두고
     /// 돌릴 install.ps1 경로만 돌려준다. 실패하면 임시 폴더를 치운다.
     /// </summary>
-    public async Task<string> PrepareSelfUpdateAsync(LauncherEntry l,
+    public async Task<string> PrepareSelfUpdateAsync(LauncherEntry launcher,
         IProgress<InstallProgress> progress, CancellationToken ct)
     {
         // Only zip-install is accepted because the result must be a script inside an unpacked
         // package.
-        if (l.Package is null || l.Package.Type != "zip-install")
+        if (launcher.Package is null || launcher.Package.Type != "zip-install")
             throw new InstallException(Loc.T("install.launcherPkgType"));
         // Unlike InstallAsync, the folder is kept on success because the returned script lives in
         // it and is run later by the caller.
-        var dir = NewWorkDir("launcher", l.Version);
+        var dir = NewWorkDir("launcher", launcher.Version);
         using var rep = new CreepingReporter(progress, Ticks);
         try
         {
-            var zip = await DownloadVerifiedCoreAsync(l.Package, dir, rep, ct).ConfigureAwait(false);
+            var zip = await DownloadVerifiedCoreAsync(launcher.Package, dir, rep, ct).ConfigureAwait(false);
             rep.Stage("install", InstallStart, InstallEnd, Loc.T("install.unpacking"));
             var extracted = Extract(zip, dir);
-            var scriptPath = Path.GetFullPath(Path.Combine(extracted, l.Install?.Script ?? "install.ps1"));
+            var scriptPath = Path.GetFullPath(Path.Combine(extracted, launcher.Install?.Script ?? "install.ps1"));
             var baseDir = Path.GetFullPath(extracted + Path.DirectorySeparatorChar);
             // The outside-path check and the missing-file check share one condition and one
             // message.
@@ -403,26 +403,26 @@ public static class AppUninstaller
     /// variables and must exist. Each runs in its own folder, or "." when no directory can be
     /// taken, and a nonzero exit fails with a summary of the output.
     /// </summary>
-    public static async Task RunAsync(UninstallInfo? u, IScriptRunner runner,
+    public static async Task RunAsync(UninstallInfo? uninstall, IScriptRunner runner,
         CancellationToken ct, string powershell = "powershell.exe")
     {
-        if (u is null) throw new InstallException(Loc.T("uninstall.notSupported"));
+        if (uninstall is null) throw new InstallException(Loc.T("uninstall.notSupported"));
         RunResult res;
-        if (!string.IsNullOrWhiteSpace(u.Script))
+        if (!string.IsNullOrWhiteSpace(uninstall.Script))
         {
-            var script = Environment.ExpandEnvironmentVariables(u.Script);
+            var script = Environment.ExpandEnvironmentVariables(uninstall.Script);
             if (!File.Exists(script))
                 throw new InstallException(Loc.T("uninstall.noScript", script));
             res = await runner.RunAsync(powershell,
                 ProcessRunner.PowerShellArgs(script, ""), Path.GetDirectoryName(script) ?? ".", ct).ConfigureAwait(false);
         }
-        else if (!string.IsNullOrWhiteSpace(u.Exe))
+        else if (!string.IsNullOrWhiteSpace(uninstall.Exe))
         {
-            var exe = Environment.ExpandEnvironmentVariables(u.Exe);
+            var exe = Environment.ExpandEnvironmentVariables(uninstall.Exe);
             if (!File.Exists(exe))
                 throw new InstallException(Loc.T("uninstall.noExe", exe));
             res = await runner.RunAsync(exe,
-                u.Args is null ? "" : Environment.ExpandEnvironmentVariables(u.Args), Path.GetDirectoryName(exe) ?? ".", ct).ConfigureAwait(false);
+                uninstall.Args is null ? "" : Environment.ExpandEnvironmentVariables(uninstall.Args), Path.GetDirectoryName(exe) ?? ".", ct).ConfigureAwait(false);
         }
         else throw new InstallException(Loc.T("uninstall.noMethod"));
         if (res.ExitCode != 0) throw new InstallException(Loc.T("uninstall.failed", FailureText.Summarize(res.Output)));

@@ -53,12 +53,12 @@ public sealed record SetupPaths(
             return !string.IsNullOrWhiteSpace(v) ? v.Trim() : null;
         }
 
-        var ov = env(EnvLocalAppData);
+        var localOverride = env(EnvLocalAppData);
         // Only the local app data override sets Sandbox; the other overrides redirect single
         // locations without it.
-        var sandbox = !string.IsNullOrWhiteSpace(ov);
+        var sandbox = !string.IsNullOrWhiteSpace(localOverride);
         var local = sandbox
-            ? Path.GetFullPath(ov!.Trim())
+            ? Path.GetFullPath(localOverride!.Trim())
             : realLocalAppData;
         // Root is the profile's RootDirName under local. For example, local C:\t with RootDirName
         // Z gives C:\t\Z and an app dir of C:\t\Z\app. With no profile given, AppInfo.Profile is

@@ -19,7 +19,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
     /// NameOf strips them out.
     /// </summary>
     private static readonly char[] BadNameChars = ['\\', '/', ':', '*', '?', '"', '<', '>', '|', '\0'];
-    private readonly IShortcutWriter _w = writer;
+    private readonly IShortcutWriter _writer = writer;
     private readonly string _iconDir = iconDir;
 
     /// <summary>
@@ -56,12 +56,12 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
     /// </summary>
     public static (string exe, string? args)? TargetOf(AppEntry a)
     {
-        var L = a.Launch;
-        if (L == null) return null;
-        var raw = !string.IsNullOrWhiteSpace(L.Exe) ? L.Exe : L.Lnk;
+        var launch = a.Launch;
+        if (launch == null) return null;
+        var raw = !string.IsNullOrWhiteSpace(launch.Exe) ? launch.Exe : launch.Lnk;
         if (string.IsNullOrWhiteSpace(raw)) return null;
         return (Environment.ExpandEnvironmentVariables(raw!),
-                string.IsNullOrWhiteSpace(L.Args) ? null : Environment.ExpandEnvironmentVariables(L.Args!));
+                string.IsNullOrWhiteSpace(launch.Args) ? null : Environment.ExpandEnvironmentVariables(launch.Args!));
     }
 
     public static bool CanMake(AppEntry a) => TargetOf(a) != null;
@@ -70,7 +70,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
     /// The link always sits directly in the desktop folder under NameOf, so EnsureAsync,
     /// DesktopShortcutExists and RemoveIfOurs all look at the same path.
     /// </summary>
-    private string LnkPath(AppEntry a) => Path.Combine(_w.DesktopDir, NameOf(a) + ".lnk");
+    private string LnkPath(AppEntry a) => Path.Combine(_writer.DesktopDir, NameOf(a) + ".lnk");
 
     /// <summary>
     /// Only icon paths ending in .ico are used, stored as Id.ico. Caught download errors are
@@ -104,7 +104,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
     public bool DesktopShortcutExists(AppEntry a)
     {
         // Any writer exception is reported as no shortcut.
-        try { return _w.Exists(LnkPath(a)); }
+        try { return _writer.Exists(LnkPath(a)); }
         catch { return false; }
     }
 
@@ -122,7 +122,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
             // An existing link is never overwritten. A caller that saw no link before an install
             // passes existedBefore false, and the link is then reported as made by the install;
             // null or true reports AlreadyExists.
-            if (_w.Exists(lnk))
+            if (_writer.Exists(lnk))
             {
                 if (existedBefore == false)
                     return new(ShortcutResult.MadeByInstall, Loc.T("shortcut.created", name));
@@ -137,7 +137,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
             // The working directory is the target's folder, and the icon falls back to the exe
             // itself.
             var workDir = Path.GetDirectoryName(tgt.Value.exe);
-            _w.Create(lnk, tgt.Value.exe, tgt.Value.args, workDir,
+            _writer.Create(lnk, tgt.Value.exe, tgt.Value.args, workDir,
                       icon ?? tgt.Value.exe, a.Name + Marker);
             return new(ShortcutResult.Created, Loc.T("shortcut.created", name));
         }
@@ -157,7 +157,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
     {
         // Counts removed .lnk files: one per deleted link, or the number of entries in a deleted
         // folder.
-        int now = 0;
+        int removed = 0;
         var blocked = new List<string>();
         var failedLst = new List<string>();
         foreach (var r in a.Shortcut?.Remove ?? [])
@@ -171,26 +171,26 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
                     blocked.Add(r.Name ?? "?");
                     continue;
                 }
-                var p = Path.Combine(r.Where == "desktop" ? _w.DesktopDir : _w.ProgramsDir, r.Name!);
+                var p = Path.Combine(r.Where == "desktop" ? _writer.DesktopDir : _writer.ProgramsDir, r.Name!);
                 if (r.Name!.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!_w.Exists(p)) continue;             // 이미 없음 - 세지 않음
-                    _w.Delete(p);
+                    if (!_writer.Exists(p)) continue;             // 이미 없음 - 세지 않음
+                    _writer.Delete(p);
                     // Success is judged by re-checking existence after Delete, not by the absence
                     // of an exception.
-                    if (_w.Exists(p)) failedLst.Add(r.Name!);  // 권한·사용 중 등
-                    else now++;
+                    if (_writer.Exists(p)) failedLst.Add(r.Name!);  // 권한·사용 중 등
+                    else removed++;
                 }
-                else if (_w.FolderExists(p))
+                else if (_writer.FolderExists(p))
                 {
                     // A folder is deleted only when every entry ends in .lnk; an empty folder
                     // passes and adds zero.
-                    var es = _w.FolderEntries(p);
-                    if (es.Any(e => !e.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)))
+                    var entries = _writer.FolderEntries(p);
+                    if (entries.Any(e => !e.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase)))
                     { blocked.Add(r.Name!); continue; }      // 폴더 안에 다른 것 - 그대로
-                    _w.DeleteFolder(p);
-                    if (_w.FolderExists(p)) failedLst.Add(r.Name!);
-                    else now += es.Length;
+                    _writer.DeleteFolder(p);
+                    if (_writer.FolderExists(p)) failedLst.Add(r.Name!);
+                    else removed += entries.Length;
                 }
             }
             catch (Exception e) when (e is not OperationCanceledException)
@@ -200,7 +200,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
                 failedLst.Add((r?.Name ?? "?") + ": " + e.Message);
             }
         }
-        return new ShortcutRemoval(now, blocked, failedLst);
+        return new ShortcutRemoval(removed, blocked, failedLst);
     }
 
     /// 바탕화면 바로가기가 같은 대상·인자를 가리키고 꼬리표도 있을 때만 지운다.
@@ -214,14 +214,14 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
             var tgt = TargetOf(a);
             if (tgt == null) return false;
             var lnk = LnkPath(a);
-            if (!_w.Exists(lnk)) return false;
-            var r = _w.Read(lnk);
+            if (!_writer.Exists(lnk)) return false;
+            var r = _writer.Read(lnk);
             if (r == null) return false;
             if (!(r.Value.description ?? "").EndsWith(Marker, StringComparison.Ordinal)) return false;
             if (!string.Equals(r.Value.target, tgt.Value.exe, StringComparison.OrdinalIgnoreCase)) return false;
             if (!string.Equals(r.Value.args.Trim(), (tgt.Value.args ?? "").Trim(),
                                StringComparison.OrdinalIgnoreCase)) return false;
-            _w.Delete(lnk);
+            _writer.Delete(lnk);
             return true;
         }
         catch { return false; }

@@ -83,11 +83,11 @@ public static class TextWrap
         // the next word, e.g. "(" and "hello)" become "(hello)"; an opener-only final token stays
         // alone.
         var words = para.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var ch = new List<string>();
+        var tokens = new List<string>();
         for (int k = 0; k < words.Length; k++)
             if (words[k].All(IsOpener) && k + 1 < words.Length) words[k + 1] = words[k] + words[k + 1];
-            else ch.Add(words[k]);
-        return ch;
+            else tokens.Add(words[k]);
+        return tokens;
     }
 
     private static int FitPrefix(string s, Func<string, double> measure, double width)

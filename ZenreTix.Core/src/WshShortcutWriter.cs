@@ -49,7 +49,7 @@ public sealed class WshShortcutWriter : IShortcutWriter
     /// Releases the runtime callable wrapper at once instead of waiting for finalization; skipped
     /// off Windows, where no COM object exists.
     /// </summary>
-    private static void Rel(object? o)
+    private static void ReleaseCom(object? o)
     {
         if (o != null && OperatingSystem.IsWindows()) Marshal.ReleaseComObject(o);
     }
@@ -88,8 +88,8 @@ public sealed class WshShortcutWriter : IShortcutWriter
         {
             // The shortcut is released before the shell that created it, and both are released
             // even when Save throws.
-            Rel(sc);
-            Rel(shell);
+            ReleaseCom(sc);
+            ReleaseCom(shell);
         }
     }
 
@@ -107,7 +107,7 @@ public sealed class WshShortcutWriter : IShortcutWriter
             return ((string)o.TargetPath, (string)o.Arguments, (string)o.Description);
         }
         catch { return null; } // unreadable shortcut → caller treats as absent, no crash
-        finally { Rel(sc); Rel(shell); }
+        finally { ReleaseCom(sc); ReleaseCom(shell); }
     }
 
     public void Delete(string lnkPath)

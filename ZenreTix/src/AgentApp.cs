@@ -114,7 +114,7 @@ internal sealed class AgentApp : ApplicationContext
     /// <summary>The saved theme: every theme but light shows dark windows.</summary>
     bool Dark => _settings.Load().Theme != "light";
 
-    static string _Lang()
+    static string SavedLang()
         => Loc.Normalize(SettingsStore.Default().Load().Lang) ?? "ko";
 
     public static int Run()
@@ -137,7 +137,7 @@ internal sealed class AgentApp : ApplicationContext
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (_, e) =>
                 Program.Trace($"agent ThreadException {e.Exception}");
-            Loc.SetGlobal(_Lang());
+            Loc.SetGlobal(SavedLang());
 
             using var ctx = new AgentApp(keys, root);
             // Blocks until Quit calls ExitThread.

@@ -105,8 +105,8 @@ internal static class Native
     {
         // Finds the running copy by exact window title, so it only works while MainForm's title
         // still equals WindowTitleBase().
-        var ex = FindWindow(null, MainForm.WindowTitleBase());
-        if (ex == IntPtr.Zero)
+        var hwnd = FindWindow(null, MainForm.WindowTitleBase());
+        if (hwnd == IntPtr.Zero)
         {
             return false;
         }
@@ -120,7 +120,7 @@ internal static class Native
                 var data = new COPYDATASTRUCT { dwData = OpenAppMarker, cbData = (appId!.Length + 1) * 2, lpData = buf };
                 // SendMessage is synchronous, so freeing the buffer right after it returns is
                 // valid. The receiver must copy the string before returning.
-                SendCopyData(ex, WM_COPYDATA, IntPtr.Zero, ref data);
+                SendCopyData(hwnd, WM_COPYDATA, IntPtr.Zero, ref data);
             }
             finally
             {
@@ -128,8 +128,8 @@ internal static class Native
             }
         }
         // 9 is SW_RESTORE, which un-minimises the window before it is brought forward.
-        ShowWindow(ex, 9);
-        SetForegroundWindow(ex);
+        ShowWindow(hwnd, 9);
+        SetForegroundWindow(hwnd);
         return true;
     }
 

@@ -31,7 +31,7 @@ internal static class SetupApp
         bool silent = SetupPlan.Has(args, "--silent");
         bool noLaunch = SetupPlan.Has(args, "--no-launch");
         // No recorded ad consent yet: the consent step comes before installing.
-        bool firstRun = !AdConsent.Has(
+        bool needConsent = !AdConsent.Has(
             AdKeys.Resolve(Environment.GetEnvironmentVariable, paths.Root, paths.Sandbox).Consent);
         // The saved language wins; when the settings have none, the detected default is used. This
         // is set before any text below is looked up.
@@ -39,13 +39,13 @@ internal static class SetupApp
             new SettingsStore(Path.Combine(paths.Root, "settings.json")).Load().Lang ?? Loc.DetectDefault());
         string name = AppInfo.Profile.ProductName;
         // Sandbox roots get their own setup mutex, derived from the root path.
-        string setupMutex = AppInfo.Profile.SetupMutex
+        string mutexName = AppInfo.Profile.SetupMutex
             + (paths.Sandbox ? "." + Convert.ToHexString(
                 System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(paths.Root.ToLowerInvariant()))).Substring(0, 12) : "");
         // Lower-casing the root before hashing makes paths that differ only in case share one
         // mutex. The suffix is the first 12 hex digits, so 6 bytes of the hash. The using scope
         // keeps the mutex owned until Run returns.
-        using var mutex = new Mutex(true, setupMutex, out bool firstSetup);
+        using var mutex = new Mutex(true, mutexName, out bool firstSetup);
         if (!firstSetup)
         {
             // A parallel setup would pull files out from under the one already running.
@@ -82,18 +82,18 @@ internal static class SetupApp
         {
             // Unattended first installs need --accept-ads; otherwise the refusal is logged and
             // nothing is installed.
-            if (firstRun && !SetupPlan.Has(args, "--accept-ads"))
+            if (needConsent && !SetupPlan.Has(args, "--accept-ads"))
             {
                 LogFailure(paths, new InstallException(Loc.T("setup.silentNoConsent")));
                 return 5;
             }
             try
             {
-                // At this point firstRun is true only when --accept-ads was given, so it serves as
+                // At this point needConsent is true only when --accept-ads was given, so it serves as
                 // the consent value. No message loop is running, so the task is waited on
                 // synchronously, and GetResult rethrows the original exception rather than an
                 // AggregateException.
-                InstallAsync(paths, firstRun, noLaunch, "accept-ads").GetAwaiter().GetResult();
+                InstallAsync(paths, needConsent, noLaunch, "accept-ads").GetAwaiter().GetResult();
                 // The install succeeded, so a failed launch still returns 0.
                 if (!noLaunch)
                     try { SelfInstaller.Launch(paths); }
@@ -118,7 +118,7 @@ internal static class SetupApp
             string? testAuto = SetupProtocol.TestAuto(
                 Environment.GetEnvironmentVariable("VALLEVEL_SETUP_TEST_AUTO"), paths.Sandbox);
             var web = new SetupWebForm(paths, installed, noLaunch, "dark",
-                needConsent: firstRun, testAuto: testAuto,
+                needConsent: needConsent, testAuto: testAuto,
                 install: agreed => InstallAsync(paths, agreed, noLaunch, "setup-window"));
             Application.Run(web);
             // WebFailed is set only by FailWeb, which also closes the window, so a normal close
@@ -133,7 +133,7 @@ internal static class SetupApp
         }
         // The basic window gets the same install delegate and consent requirement; the true
         // argument is its dark flag.
-        var form = new SetupForm(paths, installed, noLaunch, true, firstRun,
+        var form = new SetupForm(paths, installed, noLaunch, true, needConsent,
             agreed => InstallAsync(paths, agreed, noLaunch, "setup-window"));
         Application.Run(form);
         return form.ExitCode;
@@ -225,7 +225,7 @@ internal sealed class SetupForm : VallevelForm
 
     public SetupForm(SetupPaths paths, string? installed, bool noLaunch, bool dark, bool needConsent,
         Func<bool, Task> install)
-        : base(Loc.T("setup.title", AppInfo.Profile.ProductName), topBar: true, dark: "dark")
+        : base(Loc.T("setup.title", AppInfo.Profile.ProductName), topBar: true, theme: "dark")
     {
         _paths = paths;
         _install = install;
@@ -238,20 +238,20 @@ internal sealed class SetupForm : VallevelForm
         string name = AppInfo.Profile.ProductName;
         // Real .ico icon for the title bar and Alt-Tab.
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { /* embed may lack an icon */ }
-        using var flag = VallevelChrome.BigIcon();
+        using var bigIcon = VallevelChrome.BigIcon();
         ShowInTaskbar = true;             // big icon on taskbar + Alt-Tab
         StartPosition = FormStartPosition.CenterScreen;
         // Layout values are logical units scaled by P; with headTop 44 the plain window is 480 by
         // 234.
         const int headTop = 44;   // below the TopBar strip
-        var logo = new VallevelLogo(flag?.ToBitmap() ?? Icon?.ToBitmap()) { Left = P(18f), Top = P(headTop + 16), Width = P(76f), Height = P(76f), Name = "setupLogo" };
-        var title = Lbl(Loc.T("setup.title", name), 20f, MP.Text, 104, headTop + 24, 352, 30, true, "setupTitle");
-        var version = Lbl($"v{AppInfo.Version} · VALLEVEL CORP.", 13f, MP.Muted, 104, headTop + 58, 352, 22, false, "setupVersion");
+        var logo = new VallevelLogo(bigIcon?.ToBitmap() ?? Icon?.ToBitmap()) { Left = P(18f), Top = P(headTop + 16), Width = P(76f), Height = P(76f), Name = "setupLogo" };
+        var title = Lbl(Loc.T("setup.title", name), 20f, VallevelText.Text, 104, headTop + 24, 352, 30, true, "setupTitle");
+        var version = Lbl($"v{AppInfo.Version} · VALLEVEL CORP.", 13f, VallevelText.Muted, 104, headTop + 58, 352, 22, false, "setupVersion");
         // An installed version equal to this one reads as an install, not an update.
         string start = installed is not null && installed != AppInfo.Version
             ? Loc.T("setup.updating", name, installed, AppInfo.Version)
             : Loc.T("setup.installing", name, AppInfo.Version);
-        _status = Lbl(start, 14.5f, MP.Text, 24, headTop + 112, 432, 26, false, "setupStatus");
+        _status = Lbl(start, 14.5f, VallevelText.Text, 24, headTop + 112, 432, 26, false, "setupStatus");
         _bar = new VallevelProgress(S) { Style = ProgressBarStyle.Marquee, Left = P(24f), Top = P(headTop + 148), Width = P(432f), Height = P(14f), Name = "setupBar" };
         Controls.AddRange(new Control[] { logo, title, version, _status, _bar });
         ClientSize = new Size(P(480f), P(headTop + 190));

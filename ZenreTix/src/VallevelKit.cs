@@ -45,7 +45,7 @@ internal static class VallevelChrome
 }
 
 /// <summary>Fonts and the current theme's text colours.</summary>
-internal static class MP
+internal static class VallevelText
 {
     public static Font F(float px, bool bold = false) =>
         new("Malgun Gothic", Math.Max(1f, px), bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
@@ -72,10 +72,10 @@ internal class VallevelForm : Form
     public float S { get; }
     public VallevelPalette Pal { get; }
 
-    public VallevelForm(string title, bool topBar, string dark)
+    public VallevelForm(string title, bool topBar, string theme)
     {
         S = ScreenScale();
-        Pal = VallevelPalette.For(dark);
+        Pal = VallevelPalette.For(theme);
         Text = title;
         BackColor = Pal.Back;
         ForeColor = Pal.Text;
@@ -83,10 +83,10 @@ internal class VallevelForm : Form
         if (!topBar) return;
         FormBorderStyle = FormBorderStyle.None;
         var bar = new Panel { Dock = DockStyle.Top, Height = P(44f), BackColor = Pal.Bar, Name = "topBar" };
-        var caption = new VallevelLabel(title, MP.F(13f * S), Pal.Muted) { Left = P(16f), Top = P(13f), Width = P(360f), Height = P(20f) };
+        var caption = new VallevelLabel(title, VallevelText.F(13f * S), Pal.Muted) { Left = P(16f), Top = P(13f), Width = P(360f), Height = P(20f) };
         var close = new Label
         {
-            Text = "✕", Font = MP.F(15f * S), ForeColor = Pal.Muted, TextAlign = ContentAlignment.MiddleCenter,
+            Text = "✕", Font = VallevelText.F(15f * S), ForeColor = Pal.Muted, TextAlign = ContentAlignment.MiddleCenter,
             Width = P(44f), Height = P(44f), Dock = DockStyle.Right, Name = "topBarClose", Cursor = Cursors.Hand,
         };
         close.Click += (_, _) => Close();
@@ -118,7 +118,7 @@ internal class VallevelForm : Form
 
     /// <summary>A label at a logical position with a font of the given pixel size.</summary>
     public VallevelLabel Lbl(string text, float size, Color color, int left, int top, int width, int height, bool bold, string name) =>
-        new(text, MP.F(size * S, bold), color) { Left = P(left), Top = P(top), Width = P(width), Height = P(height), Name = name };
+        new(text, VallevelText.F(size * S, bold), color) { Left = P(left), Top = P(top), Width = P(width), Height = P(height), Name = name };
 }
 
 internal class VallevelLabel : Label
