@@ -6,7 +6,7 @@ namespace ZenreTix.Core;
 /// </summary>
 public static class AdSelector
 {
-    // 일반화 버전. pool: (Id, Weight, Payload). Weight<=0 제외.
+    // pool: (Id, Weight, Payload). Weight<=0 제외.
     // lastId: 방금 본 것 제외(하나뿐이면 생략, 결정적). rand01: [0,1).
     public static T? PickWeighted<T>(IReadOnlyList<(string Id, int Weight, T Item)> pool, string? lastId,
         Func<double> rand01) where T : class
@@ -33,7 +33,7 @@ public static class AdSelector
         return candidates[^1].Item;
     }
 
-    // 실제용(목록 Ad 바로).
+    // 목록의 Ad 를 바로 고른다.
     public static Ad? Pick(IEnumerable<Ad> candidates, DateOnly today, string? lastId, Func<double> rand01)
     {
         var active = candidates.Where(a => a.IsActiveOn(today)).ToList();

@@ -8,7 +8,7 @@
  */
 namespace ZenreTix.Core;
 
-// 홈 화면을 그릴 상태를 만든다. 채널을 못 읽으면 캐시로, 그것도 없으면 비어 있는 채로(FR-CH-06).
+// 홈 화면을 그릴 상태를 만든다. 채널을 못 읽으면 캐시로, 그것도 없으면 비어 있는 채로.
 public sealed class AppView
 {
     public string Id { get; set; } = "";
@@ -223,7 +223,7 @@ public sealed class LauncherService
         return v;
     }
 
-    /// <summary>홈 화면에서 프로젝트를 표시할 모양을 만든다. 대상 유무와 설치 상태는 여기 쓰지 않는다(FR-PROJ-04).</summary>
+    /// <summary>홈 화면에서 프로젝트를 표시할 모양을 만든다. 대상 유무와 설치 상태는 여기 쓰지 않는다.</summary>
     private async Task<ProjectView> BuildProjectViewAsync(ProjectEntry p, IChannel? ch, string lang, CancellationToken ct)
     {
         var t = CatalogParser.TextFor(p.I18n, lang);

@@ -15,7 +15,7 @@ using System.Text.RegularExpressions;
 namespace ZenreTix.Core;
 
 // 다운로드→무결성 확인→설치.
-// 조작된 설치파일을 실행하지 않도록 SHA-256 검증(NFR-SEC-02). 임시 작업 디렉터리(FR-INST-03).
+// 조작된 설치파일을 실행하지 않도록 SHA-256 검증. 임시 작업 디렉터리.
 public sealed class PackageInstaller
 {
     private readonly IChannel _channel;
@@ -34,7 +34,7 @@ public sealed class PackageInstaller
     /// </summary>
     public string PowerShellExe { get; init; } = "powershell.exe";
 
-    /// <summary>설치 스크립트 상한(FR-INST-04). 대화상자에 답하지 않는 스크립트가 화면을 잠그지 않게 한다.</summary>
+    /// <summary>설치 스크립트 상한. 대화상자에 답하지 않는 스크립트가 화면을 잠그지 않게 한다.</summary>
     public TimeSpan InstallTimeout { get; init; } = TimeSpan.FromMinutes(30);
 
     public PackageInstaller(IChannel channel, IScriptRunner runner, string? tempRoot = null)
@@ -57,7 +57,7 @@ public sealed class PackageInstaller
         return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
-    /// <summary>패키지를 받아(FR-INST-01/02) 내용을 검증(FR-INST-03)하고 dir 에 둔다. 받은 파일 경로를 돌린다.</summary>
+    /// <summary>패키지를 받아 내용을 검증하고 dir 에 둔다. 받은 파일 경로를 돌린다.</summary>
     public async Task<string> DownloadVerifiedAsync(PackageInfo pkg, string dir,
         IProgress<InstallProgress> progress, CancellationToken ct)
     {
@@ -169,7 +169,7 @@ public sealed class PackageInstaller
         return dir;
     }
 
-    /// <summary>다운로드 → 검증 → 전용 경로로 설치. 항상 임시 작업 폴더를 치운다(FR-INST-03·05).</summary>
+    /// <summary>다운로드 → 검증 → 전용 경로로 설치. 항상 임시 작업 폴더를 치운다.</summary>
     public async Task InstallAsync(string id, string version, PackageInfo pkg, InstallInfo? install,
         IProgress<InstallProgress> progress, CancellationToken ct)
     {
@@ -181,7 +181,7 @@ public sealed class PackageInstaller
         {
             var packageFile = await DownloadVerifiedCoreAsync(pkg, dir, rep, ct).ConfigureAwait(false);
 
-            // 설치 스크립트에 쓰는 상한(FR-INST-04).
+            // 설치 스크립트에 쓰는 상한.
             RunResult res;
             // The linked source fires on user cancellation or after InstallTimeout. It only covers
             // the install step; the download above uses ct alone.
@@ -220,7 +220,7 @@ public sealed class PackageInstaller
             }
             catch (OperationCanceledException) when (!ct.IsCancellationRequested && limit.IsCancellationRequested)
             {
-                // 사용자 취소가 아니라 상한에 걸린 경우만 시간 초과로 알린다(FR-INST-04).
+                // 사용자 취소가 아니라 상한에 걸린 경우만 시간 초과로 알린다.
                 throw new InstallException(Loc.T("install.timeout", (int)InstallTimeout.TotalMinutes));
             }
             // A nonzero exit code fails with a summary of the output, so Finish is reached only
@@ -277,7 +277,7 @@ public sealed class PackageInstaller
 }
 
 /// <summary>
-/// 풀어 둔 패키지를 살펴 설치 중에 Windows 확인창(UAC)이 뜰 수 있는지 추정한다(FR-INST-07).
+/// 풀어 둔 패키지를 살펴 설치 중에 Windows 확인창(UAC)이 뜰 수 있는지 추정한다.
 /// .msi 가 있거나, 스크립트(.ps1/.psm1/.cmd/.bat/.vbs)가 너무 크거나 권한 상승·루트 인증서 등록·msiexec
 /// 흔적을 담거나, exe 가 권한 상승(requireAdministrator/highestAvailable)을 선언하면 뜰 수 있다고 본다.
 /// 추정만 하고 상승을 강요하지는 않는다. 파일을 읽지 못하면 뜰 수 있는 쪽으로 본다.
@@ -393,7 +393,7 @@ public static class FailureText
 }
 
 /// <summary>
-/// 카탈로그에 선언된 제거 방식(스크립트 또는 exe)을 실행한다(FR-UNINST-01).
+/// 카탈로그에 선언된 제거 방식(스크립트 또는 exe)을 실행한다.
 /// 경로와 인수의 환경 변수는 펼쳐서 쓴다.
 /// </summary>
 public static class AppUninstaller

@@ -106,7 +106,7 @@ public sealed class SelfInstaller
         return "\"" + s + new string('\\', tail) + "\"";
     }
 
-    /// <summary>설치/갱신 1회. Step: 자산 추출 → 설치. 실패는 출력 요약과 함께 InstallException으로 올린다.</summary>
+    /// <summary>설치/갱신 1회. 자산 추출 → 설치. 실패는 출력 요약과 함께 InstallException으로 올린다.</summary>
     public async Task InstallAsync(string version, string selfExe, Func<string, Stream> openResource, CancellationToken ct, bool adConsent = false, bool noAgent = false, string? adMethod = null)
     {
         // The folder is named by the first 10 hex characters of a new GUID so repeated runs never
