@@ -236,7 +236,7 @@ public sealed class AdEngine
         string text;
         // A picture list over 256 KB fails the read and counts as a failure, not as a missing
         // list.
-        try { text = Encoding.UTF8.GetString(await ch.ReadBytesLimitedAsync("ads/ads.json", 256 * 1024, ct).ConfigureAwait(false)); }
+        try { text = Encoding.UTF8.GetString(await ch.ReadBytesLimitedAsync(AdLimits.ListPath, AdLimits.MaxListBytes, ct).ConfigureAwait(false)); }
         catch (ChannelException e) when (e.NotFound)
         {
             ClearList(AdListMode.Missing);
@@ -261,7 +261,7 @@ public sealed class AdEngine
             if (local is not null && AdImage.Check(File.ReadAllBytes(local), ad.Sha256) is null) { good.Add(ad); continue; }
             try
             {
-                var img = await ch.ReadBytesLimitedAsync(ad.Image, 1024 * 1024, ct).ConfigureAwait(false);
+                var img = await ch.ReadBytesLimitedAsync(ad.Image, AdLimits.MaxImageBytes, ct).ConfigureAwait(false);
                 var reason = AdImage.Check(img, ad.Sha256);
                 if (reason is not null) { diag.Add($"{ad.Id}: 그림 거부 — {reason}"); continue; }
                 // The extension comes from the real bytes rather than the URL, so FindImage later

@@ -15,7 +15,7 @@ public static class AdScheduler
         // Snoozed and daily-limit results both point to the next local midnight as the retry time.
         if (s.SnoozeDay == AdState.DayKey(c.Now)) return (AdDecision.Snoozed, nextDay);
         // 하루 한도는 설정값과 무관하게 최대 4회.
-        if (s.ShownToday >= Math.Min(cfg.MaxPerDay, 4)) return (AdDecision.DailyLimit, nextDay);
+        if (s.ShownToday >= Math.Min(cfg.MaxPerDay, AdLimits.MaxPerDayCap)) return (AdDecision.DailyLimit, nextDay);
 
         DateTime afterStart = c.AgentStartedAt + o.FirstDelay;
         // Without a recorded first start, the install quiet period counts from this agent start.

@@ -215,7 +215,7 @@ public sealed class LauncherService
                 // Empty icons and icons over 512 KiB (524,288 bytes) are skipped, and channel
                 // errors are swallowed so one bad icon leaves the card without an image instead of
                 // failing the load.
-                if (bytes.Length > 0 && bytes.Length <= 512 * 1024)
+                if (bytes.Length > 0 && bytes.Length <= AdEngine.MaxIconBytes)
                     v.IconDataUri = "data:" + MimeOf(a.Icon) + ";base64," + Convert.ToBase64String(bytes);
             }
             catch (ChannelException) { }
@@ -243,7 +243,7 @@ public sealed class LauncherService
             try
             {
                 var bytes = await ch.ReadBytesAsync(p.Icon, ct).ConfigureAwait(false);
-                if (bytes.Length > 0 && bytes.Length <= 512 * 1024)
+                if (bytes.Length > 0 && bytes.Length <= AdEngine.MaxIconBytes)
                     v.IconDataUri = "data:" + MimeOf(p.Icon) + ";base64," + Convert.ToBase64String(bytes);
             }
             catch (ChannelException) { }
@@ -268,7 +268,7 @@ public sealed class LauncherService
             try
             {
                 var bytes = await ch.ReadBytesAsync(l.Icon, ct).ConfigureAwait(false);
-                if (bytes.Length > 0 && bytes.Length <= 512 * 1024)
+                if (bytes.Length > 0 && bytes.Length <= AdEngine.MaxIconBytes)
                     v.IconDataUri = "data:" + MimeOf(l.Icon) + ";base64," + Convert.ToBase64String(bytes);
             }
             catch (ChannelException) { }

@@ -90,7 +90,7 @@ public sealed class ShortcutMaker(IShortcutWriter writer, string iconDir)
                 var bytes = await ch.ReadBytesAsync(rel!, ct).ConfigureAwait(false);
                 // Empty responses and those over 524,288 bytes are ignored and leave any existing
                 // file untouched.
-                if (bytes.Length > 0 && bytes.Length <= 512 * 1024)
+                if (bytes.Length > 0 && bytes.Length <= AdEngine.MaxIconBytes)
                 {
                     Directory.CreateDirectory(_iconDir);
                     File.WriteAllBytes(dest, bytes);

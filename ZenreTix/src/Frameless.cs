@@ -107,7 +107,7 @@ internal static class Frameless
                 ? 0x006E303C               // rgb(60,48,110)
                 : t == "light" ? 0x00F5AFBE    // rgb(190,175,245)
                 : 0x00E8DBDD;                  // rgb(221,219,232)
-            DwmSetWindowAttribute(f.Handle, SM_CYFRAME, ref corner, 4);
+            DwmSetWindowAttribute(f.Handle, 33, ref corner, 4);   // DWMWA_WINDOW_CORNER_PREFERENCE
             DwmSetWindowAttribute(f.Handle, 34, ref border, 4);
         }
         catch

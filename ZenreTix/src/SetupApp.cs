@@ -347,7 +347,7 @@ internal sealed class SetupForm : VallevelForm
             // Refresh paints the finished state at once, before the 1400 ms pause.
             _status.Refresh(); _bar.Refresh();
             ExitCode = 0;
-            await Task.Delay(1400);
+            await Task.Delay(SetupWebForm.DoneLingerMs);
             // Cleared before launching and before the shared Close below, because a set busy flag
             // would cancel that Close.
             _busy = false;
@@ -569,7 +569,7 @@ internal sealed partial class SetupWebForm : Form
                     break;
                 case "drag":
                     ReleaseCapture();
-                    SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero);   // WM_NCLBUTTONDOWN HTCAPTION
+                    SendMessage(Handle, Frameless.WM_NCLBUTTONDOWN, (IntPtr)2, IntPtr.Zero);   // HTCAPTION
                     break;
                 case "lang":
                     Loc.SetGlobal(text);
