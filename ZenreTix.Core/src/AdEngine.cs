@@ -449,16 +449,14 @@ public sealed class AdEngine
             {
                 var img = FindImage(a.Sha256);
                 if (img is null) continue;
-                // Copies are taken so each lambda keeps its own ad; the AdPick is only built for
-                // the winner.
-                var ad = a; cands.Add((a.Id, a.Weight, () => new AdPick(ad, img, AdLink.Tag(ad.Link, ad.Id), cfg.ShowSeconds)));
+                // The AdPick is only built for the winner.
+                cands.Add((a.Id, a.Weight, () => new AdPick(a, img, AdLink.Tag(a.Link, a.Id), cfg.ShowSeconds)));
             }
         if (cfg.AppAds)
         foreach (var app in AppCandidates())
         {
-            AppAdItem item = app;
             // Each app weighs 1, while picture ads carry their listed weight.
-            cands.Add(("app:" + app.Id, 1, () => new AdPick(null, null, null, cfg.ShowSeconds, item)));
+            cands.Add(("app:" + app.Id, 1, () => new AdPick(null, null, null, cfg.ShowSeconds, app)));
         }
         // The last shown id is passed in so PickWeighted can exclude it; with no candidates the
         // result is null.

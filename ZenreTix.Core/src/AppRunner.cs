@@ -258,8 +258,7 @@ public sealed class AppRunner
         if (string.IsNullOrWhiteSpace(raw)) return null;
         // Variables such as %LOCALAPPDATA% are expanded before the root check, so a script can be
         // configured relative to a root.
-        string expanded = Environment.ExpandEnvironmentVariables(raw);
-        string? s = CleanInside(expanded);
+        string? s = CleanInside(Environment.ExpandEnvironmentVariables(raw));
         // The script must be a .ps1 inside a root and reached without links; anything else counts
         // as no script.
         return s is not null && Path.GetExtension(s).Equals(".ps1", StringComparison.OrdinalIgnoreCase) && LinkStaysInside(s)

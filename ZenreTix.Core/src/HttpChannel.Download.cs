@@ -62,8 +62,7 @@ public sealed partial class HttpChannel
         var partial = resp.StatusCode == System.Net.HttpStatusCode.PartialContent;
         if (partial && resp.Content.Headers.ContentRange?.From != from) throw new RetryFromStart();
         if (!partial) from = 0;   // the whole body came back
-        var length = resp.Content.Headers.ContentLength;
-        var total = length is { } l ? from + l : 0;
+        var total = resp.Content.Headers.ContentLength is { } l ? from + l : 0;
         var received = from;
         using var inp = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false);
         using var fs = new FileStream(part, from > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write);

@@ -43,10 +43,9 @@ public sealed partial class HttpChannel : IChannel
             throw new ChannelException(Loc.T("channel.badUrl"));
         // 평문(https 아님) 채널은 조용히 무시하지 않고 명시 사유로 거부.
         // http://는 로컬 루프백만 허용 — 원격 http 채널은 거부한다.
-        bool loopback = uri.IsLoopback;
         // https passes for any host; http passes only when the host is loopback, so a remote http
         // address throws.
-        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && loopback))
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
             throw new ChannelException(Loc.T("channel.needHttps"));
         // URL에 userinfo(user:pass@) 금지 — 채널 로그·에러 문자열로 비밀이 새지 않게 한다.
         if (!string.IsNullOrEmpty(uri.UserInfo))

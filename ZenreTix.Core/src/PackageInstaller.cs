@@ -161,10 +161,9 @@ public sealed class PackageInstaller
 
     private string NewWorkDir(string id, string version)
     {
-        var root = _tempRoot;
         // The name joins id, version and the first 8 hex digits of a new GUID, e.g.
         // "viewer-1.2.0-3f9a0c1b", so repeated installs of one version never share a folder.
-        var dir = Path.Combine(root, $"{id}-{version}-{Guid.NewGuid().ToString("N")[..8]}");
+        var dir = Path.Combine(_tempRoot, $"{id}-{version}-{Guid.NewGuid().ToString("N")[..8]}");
         Directory.CreateDirectory(dir);
         return dir;
     }

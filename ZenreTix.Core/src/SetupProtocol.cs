@@ -71,7 +71,7 @@ public static class SetupProtocol
             foreach (var k in StringKeys)
                 m[k] = k switch
                 {
-                    "setup.title" => (JsonNode?)Loc.T(k, profile.ProductName),
+                    "setup.title" => Loc.T(k, profile.ProductName),
                     "setup.installing" => Loc.T(k, profile.ProductName, version),
                     "setup.updating" => Loc.T(k, profile.ProductName, installed ?? "", version),
                     "setup.failed" => Loc.T(k, ""),
@@ -98,7 +98,7 @@ public static class SetupProtocol
         // for either language.
         var strings = new JsonObject { ["ko"] = Strings("ko", profile, version, installed), ["en"] = Strings("en", profile, version, installed) };
         // The lang field falls back to ko when Loc.Normalize returns null for the given language.
-        var msg = new JsonObject
+        return new JsonObject
         {
             ["type"] = "init",
             ["mode"] = "setup",
@@ -114,8 +114,7 @@ public static class SetupProtocol
             ["location"] = paths.Root,
             ["strings"] = strings,
             ["test"] = new JsonObject { ["auto"] = testAuto },
-        };
-        return msg.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        }.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
     }
 
     /// <summary>

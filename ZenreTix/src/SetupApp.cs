@@ -147,8 +147,7 @@ internal static class SetupApp
     private static Task InstallAsync(SetupPaths paths, bool adConsent, bool noLaunch, string adMethod)
     {
         var asm = typeof(SetupApp).Assembly;
-        var installer = new SelfInstaller(new ProcessRunner(), paths);
-        return installer.InstallAsync(AppInfo.Version,
+        return new SelfInstaller(new ProcessRunner(), paths).InstallAsync(AppInfo.Version,
             Environment.ProcessPath ?? throw new InstallException(Loc.T("setup.failed", "ProcessPath")),
             name => asm.GetManifestResourceStream(name), CancellationToken.None,
             adConsent, noLaunch, adMethod);
