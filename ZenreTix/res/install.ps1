@@ -51,6 +51,10 @@ function SetReg([string]$key, [string]$name, $value) {
     Set-ItemProperty -LiteralPath $key -Name $name -Value $value
 }
 
+# Quotes a command-line argument; trailing backslashes are doubled so they do not escape the
+# closing quote.
+function Quote([string]$s) { '"' + ($s -replace '\\+$', '$0$0') + '"' }
+
 # Kills the agent recorded in agent.pid ("pid;utcTicks") when the process still matches it.
 # Under mono the process is named "mono". Best effort: errors are ignored.
 function StopAgent {
@@ -126,16 +130,15 @@ try {
         }
         Log "shortcuts created in $desk and $progs"
 
-        # Uninstall entry; its command repeats this run's flavor and overrides. Trailing
-        # backslashes are doubled so they do not escape the closing quote.
+        # Uninstall entry; its command repeats this run's flavor and overrides.
         $uninstBase = if ($UninstallRegRoot.Trim()) { RegPath $UninstallRegRoot } else { 'HKCU:\Software\Microsoft\Windows\CurrentVersion\Uninstall' }
         $uKey = "$uninstBase\$($P.Root)"   # UninstallKeyName equals RootDirName
         $cmd = "powershell.exe -NoProfile -ExecutionPolicy Bypass -File `"$(Join-Path $Root 'uninstall.ps1')`""
         if ($dev) { $cmd += ' -Flavor dev' }
-        if ($sandbox) { $cmd += " -LocalAppData `"$($local -replace '\\+$', '$0$0')`"" }
-        if ($DesktopDir.Trim()) { $cmd += " -DesktopDir `"$($desk -replace '\\+$', '$0$0')`"" }
-        if ($ProgramsDir.Trim()) { $cmd += " -ProgramsDir `"$($progs -replace '\\+$', '$0$0')`"" }
-        if ($UninstallRegRoot.Trim()) { $cmd += " -UninstallRegRoot `"$($UninstallRegRoot.Trim() -replace '\\+$', '$0$0')`"" }
+        if ($sandbox) { $cmd += " -LocalAppData $(Quote $local)" }
+        if ($DesktopDir.Trim()) { $cmd += " -DesktopDir $(Quote $desk)" }
+        if ($ProgramsDir.Trim()) { $cmd += " -ProgramsDir $(Quote $progs)" }
+        if ($UninstallRegRoot.Trim()) { $cmd += " -UninstallRegRoot $(Quote $UninstallRegRoot.Trim())" }
         if ($AdRegRoot.Trim()) { $cmd += " -AdRegRoot `"$($AdRegRoot.Trim())`"" }
         SetReg $uKey 'DisplayName' $P.Name
         SetReg $uKey 'DisplayVersion' $version
